@@ -62,7 +62,7 @@ namespace TelvaRia.Converters
                                     // A size of 0 or below falls back to 12pt. Leading is 1.45
                                     // times the size, so 12pt text gets 17.4pt lines.
                                     var font = PdfFonts.Create(block.FontSize <= 0 ? 12f : block.FontSize,
-                                        iTextSharp.text.BaseColor.BLACK, block.Bold ? iTextSharp.text.Font.BOLD : iTextSharp.text.Font.NORMAL);
+                                        iTextSharp.text.BaseColor.Black, block.Bold ? iTextSharp.text.Font.BOLD : iTextSharp.text.Font.NORMAL);
                                     var para = new Paragraph(block.Text ?? "", font);
                                     para.SpacingAfter = 6;
                                     para.Leading = font.Size * 1.45f;
@@ -133,6 +133,8 @@ namespace TelvaRia.Converters
     }
 
     // 统一内容模型 + 三种 Open XML 解析器（docx / xlsx / pptx）。
+    public enum BlockKind { Text, Table, Image, PageBreak }
+
     public sealed class ContentBlock
     {
         public BlockKind Kind { get; set; }

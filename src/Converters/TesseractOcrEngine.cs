@@ -123,6 +123,14 @@ namespace TelvaRia.Converters
         }
     }
 
+    /// <summary>OCR 引擎：把一页图像识别成文字。</summary>
+    public interface IOcrEngine
+    {
+        string Name { get; }
+        bool IsAvailable { get; }
+        string Recognize(Bitmap page);
+    }
+
     public static class OcrService
     {
         /// <summary>

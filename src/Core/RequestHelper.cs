@@ -33,7 +33,7 @@ namespace TelvaRia.Core
         }
 
         /// <summary>校验输入：至少 min 个文件；可选扩展名白名单。</summary>
-        public static void Validate(this ToolRequest r, int minFiles, string[] extensions = null)
+        public static void Validate(this ToolRequest r, int minFiles, params string[] extensions)
         {
             // A null file list counts as empty. The message gives the required count only when
             // more than one file is needed.

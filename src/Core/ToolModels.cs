@@ -4,6 +4,15 @@ using System.IO;
 
 namespace TelvaRia.Core
 {
+    /// <summary>功能分类（与主窗口左侧菜单按钮的 Tag 同名）。</summary>
+    public enum ToolCategory { ToPdf, FromPdf, PageTools, Security }
+
+    /// <summary>参数类型（决定参数窗口里用哪种控件）。</summary>
+    public enum ParamKind { Text, Number, Choice, Check, Password }
+
+    /// <summary>功能的执行入口：处理请求，返回生成的文件列表。</summary>
+    public delegate List<string> ToolAction(ToolRequest request);
+
     /// <summary>参数定义。</summary>
     public sealed class ParameterDef
     {

@@ -62,7 +62,7 @@ namespace TelvaRia.Pdf
                 long before = new FileInfo(file).Length;
 
                 PdfRasterWriter.Write(file, output, RequestHelper.OpenPassword(r),
-                    finalDpi, finalQuality, finalMaxWidth, cancel: null, log: r.Context);
+                    finalDpi, finalQuality, finalMaxWidth, null, r.Context);
 
                 long after = new FileInfo(output).Length;
                 // Percent saved: 10 MB to 4 MB gives 60.0%. A larger output gives a negative

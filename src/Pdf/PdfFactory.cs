@@ -74,7 +74,7 @@ namespace TelvaRia.Pdf
             {
                 case "A3": return iTextSharp.text.PageSize.A3;
                 case "A5": return iTextSharp.text.PageSize.A5;
-                case "Letter": return iTextSharp.text.PageSize.LETTER;
+                case "Letter": return iTextSharp.text.PageSize.Letter;
                 case "B5": return iTextSharp.text.PageSize.B5;
                 // The fit-to-image option maps to A4, the same as any unknown name.
                 case "自适应图片": return iTextSharp.text.PageSize.A4;

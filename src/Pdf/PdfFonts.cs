@@ -58,7 +58,7 @@ namespace TelvaRia.Pdf
 
         public static Font Create(float size, BaseColor color = null, int style = Font.NORMAL)
         {
-            return new Font(ChineseBaseFont(), size, style, color ?? BaseColor.BLACK);
+            return new Font(ChineseBaseFont(), size, style, color ?? BaseColor.Black);
         }
     }
 }

@@ -56,7 +56,7 @@ namespace TelvaRia.Pdf
                         PdfContentByte cb = stamper.GetOverContent(pageNo);
                         cb.BeginText();
                         cb.SetFontAndSize(PdfFonts.ChineseBaseFont(), fontSize);
-                        cb.SetColorFill(BaseColor.BLACK);
+                        cb.SetColorFill(BaseColor.Black);
                         float x = 0, y = 0;
                         int alignment = PdfContentByte.ALIGN_CENTER;
                         switch (position)

@@ -198,12 +198,12 @@ namespace TelvaRia.Pdf
                     foreach (int pageNo in pages)
                     {
                         var pageDict = reader.GetPageN(pageNo);
-                        var rotateObj = pageDict.GetAsNumber(PdfName.ROTATE);
+                        var rotateObj = pageDict.GetAsNumber(PdfName.Rotate);
                         int current = rotateObj == null ? 0 : rotateObj.IntValue;
                         // The angle is added to the page's existing /Rotate, so rotation
                         // accumulates: 270 + 180 becomes 90. The edit goes straight into the page
                         // dictionary, and the stamper writes it on Close.
-                        pageDict.Put(PdfName.ROTATE, new PdfNumber((current + angle) % 360));
+                        pageDict.Put(PdfName.Rotate, new PdfNumber((current + angle) % 360));
                     }
                     stamper.Close();
                 }
@@ -283,10 +283,10 @@ namespace TelvaRia.Pdf
                         {
                             float[] box = kv.Value;
                             var pageDict = reader.GetPageN(kv.Key);
-                            pageDict.Put(PdfName.CROPBOX, new PdfRectangle(box[0], box[1], box[2], box[3]));
+                            pageDict.Put(PdfName.Cropbox, new PdfRectangle(box[0], box[1], box[2], box[3]));
                             // MediaBox is overwritten too, so the page size itself shrinks, not
                             // just the visible area.
-                            pageDict.Put(PdfName.MEDIABOX, new PdfRectangle(box[0], box[1], box[2], box[3]));
+                            pageDict.Put(PdfName.Mediabox, new PdfRectangle(box[0], box[1], box[2], box[3]));
                         }
                         stamper.Close();
                     }

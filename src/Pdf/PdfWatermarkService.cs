@@ -247,11 +247,11 @@ namespace TelvaRia.Pdf
         {
             switch (name)
             {
-                case "红色": return iTextSharp.text.BaseColor.RED;
-                case "蓝色": return iTextSharp.text.BaseColor.BLUE;
-                case "黑色": return iTextSharp.text.BaseColor.BLACK;
-                case "白色": return iTextSharp.text.BaseColor.WHITE;
-                default: return iTextSharp.text.BaseColor.LIGHT_GRAY;
+                case "红色": return iTextSharp.text.BaseColor.Red;
+                case "蓝色": return iTextSharp.text.BaseColor.Blue;
+                case "黑色": return iTextSharp.text.BaseColor.Black;
+                case "白色": return iTextSharp.text.BaseColor.White;
+                default: return iTextSharp.text.BaseColor.LightGray;
             }
         }
 
