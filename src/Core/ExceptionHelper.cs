@@ -38,6 +38,8 @@ namespace TelvaRia.Core
             {
                 return "文件被占用：请先关闭正在打开该文件的 Word / Excel / PDF 阅读器，再重试。";
             }
+            // 「无法解密」原样保留（主窗口据此选对话框标题），以免文件名里的「加密」等字样把它改写
+            if ((inner.Message ?? string.Empty).Contains("无法解密")) { return inner.Message; }
             if (all.Contains("password") || all.Contains("encrypted") || all.Contains("bad user password")
                 || all.Contains("密码") || all.Contains("加密"))
             {
