@@ -15,8 +15,6 @@ namespace TelvaRia.Converters
             RequestHelper.ForEachFile(r, (file, idx) =>
             {
                 string text = PdfTextExtractor.ExtractAll(file, RequestHelper.OpenPassword(r));
-                if (string.IsNullOrWhiteSpace(text))
-                    r.Context.Warn("「" + Path.GetFileName(file) + "」没有文字层（可能是扫描件），可改用「PDF 转 Word」的 OCR 识别。");
                 string output = RequestHelper.NewOutput(r, file, ".txt");
                 File.WriteAllText(output, text, Encoding.UTF8);
                 RequestHelper.Done(r, output);
