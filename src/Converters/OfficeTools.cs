@@ -246,15 +246,18 @@ namespace TelvaRia.Converters
             var sb = new StringBuilder();
             // Within each run, text comes first, then at most one tab (as four spaces) and one
             // line break.
-            foreach (var run in paragraph.Elements(w + "r"))
+            foreach (var run in paragraph.Elements().Where(e => e.Name == w + "r" || e.Name == w + "hyperlink"))
             {
+                // 还包含 w:hyperlink 里的文字，按它在段落里的位置
+                if (run.Name == w + "hyperlink")
+                {
+                    foreach (var t in run.Descendants(w + "t")) sb.Append(t.Value);
+                    continue;
+                }
                 foreach (var t in run.Elements(w + "t")) sb.Append(t.Value);
                 if (run.Element(w + "tab") != null) sb.Append("    ");
                 if (run.Element(w + "br") != null) sb.AppendLine();
             }
-            // 还包含 w:hyperlink 里的文字
-            foreach (var link in paragraph.Elements(w + "hyperlink"))
-                foreach (var t in link.Descendants(w + "t")) sb.Append(t.Value);
             return sb.ToString();
         }
 
@@ -263,10 +266,11 @@ namespace TelvaRia.Converters
             var pPr = paragraph.Element(w + "pPr");
             var style = pPr == null ? null : pPr.Element(w + "pStyle");
             // No pPr, pStyle or val attribute gives "" and so counts as not a heading. Matching is
-            // on lower-cased substrings.
+            // on lower-cased substrings; a single digit 1-9 is the id of a heading style too.
             var val = style == null ? "" : ((string)style.Attribute(w + "val") ?? "");
             var lower = val.ToLowerInvariant();
-            return lower.Contains("heading") || lower.Contains("title") || lower.Contains("标题") || lower.Contains("1");
+            return lower.Contains("heading") || lower.Contains("title") || lower.Contains("标题")
+                || (lower.Length == 1 && lower[0] >= '1' && lower[0] <= '9');
         }
 
         // ---------- Excel .xlsx ----------

@@ -59,9 +59,10 @@ namespace TelvaRia.Converters
                 using (var process = Process.Start(startInfo))
                 {
                     // The console output is read and discarded; the recognized text comes only
-                    // from the .txt file.
-                    process.StandardOutput.ReadToEnd();
-                    process.StandardError.ReadToEnd();
+                    // from the .txt file. Both streams drain in the background, so a full pipe
+                    // cannot block the process and the wait below keeps its timeout.
+                    process.StandardOutput.ReadToEndAsync();
+                    process.StandardError.ReadToEndAsync();
                     // 120000 ms is 2 minutes per page. After a timeout the process is killed, and
                     // whether a .txt exists decides the result below.
                     if (!process.WaitForExit(120000))

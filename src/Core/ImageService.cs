@@ -13,6 +13,7 @@ namespace TelvaRia.Core
         public static Size Identify(string path)
         {
             SixLabors.ImageSharp.IImageInfo info = ImgSlx.Image.Identify(path);
+            if (info == null) throw new NotSupportedException("不支持的图片格式：" + Path.GetFileName(path));
             return new Size(info.Width, info.Height);
         }
 
@@ -47,19 +48,15 @@ namespace TelvaRia.Core
         public static Bitmap DecodeToBitmap(string path)
         {
             byte[] png = DecodeToPng(path);
-            using (MemoryStream ms = new MemoryStream(png))
-            {
-                return new Bitmap(ms);
-            }
+            // GDI+ 在位图的整个生命周期里都要读这个流，所以不释放它
+            return new Bitmap(new MemoryStream(png));
         }
 
         // 从 PNG 字节得到 Bitmap
         public static Bitmap BytesToBitmap(byte[] bytes)
         {
-            using (MemoryStream ms = new MemoryStream(bytes))
-            {
-                return new Bitmap(ms);
-            }
+            // 同上：流随位图一起存活
+            return new Bitmap(new MemoryStream(bytes));
         }
 
         // Bitmap → JPG 字节

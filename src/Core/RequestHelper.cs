@@ -82,12 +82,17 @@ namespace TelvaRia.Core
                 {
                     action(f, i);
                 }
+                catch (OperationCanceledException)
+                {
+                    // 取消照原样抛出，由 JobRunner 报告为「已取消」
+                    throw;
+                }
                 catch (Exception ex)
                 {
                     string msg = ExceptionHelper.Friendly(ex);
                     LogService.Instance.Error(Path.GetFileName(f) + " 处理失败：" + msg);
-                    // Any exception from the action, whatever its type, is logged and rethrown as
-                    // IOException naming the file. The first failure ends the loop and the
+                    // Any other exception from the action is logged and rethrown as IOException
+                    // naming the file. The first failure ends the loop and the
                     // original stays as InnerException.
                     throw new IOException("文件「" + Path.GetFileName(f) + "」处理失败：" + msg, ex);
                 }

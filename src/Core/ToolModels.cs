@@ -63,8 +63,8 @@ namespace TelvaRia.Core
         {
             double v;
             // Parsing uses the invariant culture, so option values must use '.' as the decimal
-            // point, e.g. "1.5".
-            return double.TryParse(Get(key, def.ToString()), System.Globalization.NumberStyles.Any,
+            // point, e.g. "1.5"; the default is written the same way.
+            return double.TryParse(Get(key, def.ToString(System.Globalization.CultureInfo.InvariantCulture)), System.Globalization.NumberStyles.Any,
                 System.Globalization.CultureInfo.InvariantCulture, out v) ? v : def;
         }
 

@@ -43,9 +43,9 @@ namespace TelvaRia.Pdf
                         // shows "2".
                         if (skipFirst && pageNo == 1) continue;
 
-                        // GetPageSize ignores /Rotate, so positions are measured on the unrotated
-                        // page box.
-                        Rectangle box = reader.GetPageSize(pageNo);
+                        // The stamper turns the content of a rotated page with it, so positions are
+                        // measured on the page as seen (GetPageSizeWithRotation).
+                        Rectangle box = reader.GetPageSizeWithRotation(pageNo);
                         // The number comes from the physical page, not its position in the range.
                         // With Pages "3-5" and start 1, the labels read 3, 4 and 5.
                         int number = start + (pageNo - 1);

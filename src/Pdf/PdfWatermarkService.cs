@@ -49,7 +49,7 @@ namespace TelvaRia.Pdf
                         // between pages rather than mid-page.
                         r.Context.ThrowIfCancelled();
                         r.Context.Progress(++done, pages.Length, "加水印：第 " + p + " 页");
-                        iTextSharp.text.Rectangle rect = reader.GetPageSize(p);
+                        iTextSharp.text.Rectangle rect = reader.GetPageSizeWithRotation(p);
                         // Under content is drawn beneath the existing page content, so page text
                         // and images can cover the mark. Over content is drawn on top of
                         // everything.
@@ -134,7 +134,7 @@ namespace TelvaRia.Pdf
                     {
                         r.Context.ThrowIfCancelled();
                         r.Context.Progress(++done, pages.Length, "加图片水印：第 " + p + " 页");
-                        iTextSharp.text.Rectangle rect = reader.GetPageSize(p);
+                        iTextSharp.text.Rectangle rect = reader.GetPageSizeWithRotation(p);
                         PdfContentByte cb = under ? stamper.GetUnderContent(p) : stamper.GetOverContent(p);
                         // A new Image instance is made for each page because scale, position and
                         // rotation are set on the instance.
@@ -213,7 +213,9 @@ namespace TelvaRia.Pdf
                 byte[] dst = new byte[stride * h];
                 Marshal.Copy(srcData.Scan0, src, 0, src.Length);
                 byte limit = (byte)threshold;
-                for (int i = 0; i + 2 < src.Length; i += 3)
+                // Rows are padded to a multiple of four bytes, so each row starts at y * stride.
+                for (int y = 0; y < h; y++)
+                for (int i = y * stride; i < y * stride + w * 3; i += 3)
                 {
                     // In 24bpp memory the bytes are ordered blue, green, red.
                     byte b = src[i]; byte gr = src[i + 1]; byte rr = src[i + 2];

@@ -231,8 +231,8 @@ namespace TelvaRia.Views
             // controls below can be touched directly.
             JobResult result = await Task.Run(() => JobRunner.Run(tool, request, OnProgress, OnJobLog, token));
 
-            // 任务结束：更新文件状态（按整体成功情况标记）
-            foreach (FileItem f in _files) f.Status = result.Success ? "已完成" : "失败";
+            // 任务结束：更新参与处理的文件状态（按整体成功情况标记），跳过的文件不变
+            foreach (FileItem f in _files) if (request.Files.Contains(f.FullPath)) f.Status = result.Success ? "已完成" : "失败";
             ProgressBar.Value = result.Success ? 100 : 0;
             StatusText.Text = result.Success ? "处理完成" : "处理失败";
 

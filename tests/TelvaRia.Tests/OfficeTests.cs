@@ -35,6 +35,7 @@ namespace TelvaRia.Tests
         {
             return Zip(dir, name, "[Content_Types].xml", Types, "_rels/.rels", Rels, "word/document.xml",
                 "<w:document " + W + "><w:body><w:p><w:r><w:t>季度报告正文</w:t></w:r></w:p>"
+                + "<w:p><w:r><w:t>请访问</w:t></w:r><w:hyperlink><w:r><w:t>官网</w:t></w:r></w:hyperlink><w:r><w:t>了解详情</w:t></w:r></w:p>"
                 + "<w:tbl><w:tr>" + Cell("项目甲") + Cell("Alpha42") + "</w:tr></w:tbl></w:body></w:document>");
         }
 
@@ -69,6 +70,7 @@ namespace TelvaRia.Tests
             Assert.Contains("季度报告正文", word);
             Assert.Contains("项目甲", word);
             Assert.Contains("Alpha42", word);
+            Assert.Contains("请访问官网了解详情", word);
             string sheet = PdfText(result.OutputFiles[1]);
             Assert.Contains("销售额", sheet);
             Assert.Contains("1234", sheet);

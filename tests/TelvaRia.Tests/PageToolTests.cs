@@ -1,9 +1,11 @@
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
 using iTextSharp.text.pdf;
 using TelvaRia.Core;
 using TelvaRia.Pdf;
@@ -187,6 +189,48 @@ namespace TelvaRia.Tests
                 "SkipFirst", "True").OutputFiles.Single());
             Assert.DoesNotContain("第", texts[0]);
             Assert.Contains("第 2 页", texts[1]);
+        }
+
+        [Fact]
+        public void ClearedOpacityTakesTheDefaultUnderACommaCulture()
+        {
+            string dir = ToolHarness.NewDir();
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                var result = Ok("textwm", Pages(dir, "g.pdf", 1), Path.Combine(dir, "out"), "Opacity", "");
+                using (var reader = new PdfReader(result.OutputFiles.Single()))
+                {
+                    var states = reader.GetPageN(1).GetAsDict(PdfName.Resources).GetAsDict(PdfName.Extgstate);
+                    var gs = (PdfDictionary)PdfReader.GetPdfObject(states.Get(states.Keys.Cast<PdfName>().Single()));
+                    Assert.Equal(0.25, gs.GetAsNumber(new PdfName("ca")).DoubleValue, 3);
+                }
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
+        public void NumbersAndWatermarksSitOnTheRotatedPageAsSeen()
+        {
+            // A4 竖版加 /Rotate 90：看到的是 842 × 595 的横版
+            string dir = ToolHarness.NewDir();
+            string pdf = Path.Combine(dir, "rot.pdf");
+            using (var reader = new PdfReader(Pages(dir, "p.pdf", 1)))
+            using (var fs = new FileStream(pdf, FileMode.Create))
+            {
+                var stamper = new PdfStamper(reader, fs);
+                reader.GetPageN(1).Put(PdfName.Rotate, new PdfNumber(90));
+                stamper.Close();
+            }
+            using (var bmp = PdfRenderer.Render(Ok("pagenum", pdf, Path.Combine(dir, "n")).OutputFiles.Single(), 1, 72))
+                Assert.True(RenderTests.DarkPixels(bmp, 371, 540, 471, 580) > 10);
+            using (var bmp = PdfRenderer.Render(Ok("textwm", pdf, Path.Combine(dir, "w"),
+                "Position", "上方居中", "Angle", "0", "WmColor", "黑色", "Opacity", "1").OutputFiles.Single(), 1, 72))
+                Assert.True(RenderTests.DarkPixels(bmp, 221, 20, 621, 80) > 50);
         }
     }
 }
