@@ -2,7 +2,7 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
-using ImgSlx = SixLabors.ImageSharp;
+using ImageSharp = SixLabors.ImageSharp;
 
 namespace TelvaRia.Core
 {
@@ -12,7 +12,7 @@ namespace TelvaRia.Core
     {
         public static Size Identify(string path)
         {
-            SixLabors.ImageSharp.IImageInfo info = ImgSlx.Image.Identify(path);
+            ImageSharp.IImageInfo info = ImageSharp.Image.Identify(path);
             if (info == null) throw new NotSupportedException("不支持的图片格式：" + Path.GetFileName(path));
             return new Size(info.Width, info.Height);
         }
@@ -24,10 +24,10 @@ namespace TelvaRia.Core
             // propagates.
             try
             {
-                using (ImgSlx.Image img = ImgSlx.Image.Load(path))
+                using (ImageSharp.Image img = ImageSharp.Image.Load(path))
                 using (MemoryStream ms = new MemoryStream())
                 {
-                    ImgSlx.ImageExtensions.SaveAsPng(img, ms);
+                    ImageSharp.ImageExtensions.SaveAsPng(img, ms);
                     return ms.ToArray();
                 }
             }
@@ -70,12 +70,12 @@ namespace TelvaRia.Core
                 bmp.Save(ms, ImageFormat.Png);
                 png = ms.ToArray();
             }
-            using (ImgSlx.Image img = ImgSlx.Image.Load(png))
+            using (ImageSharp.Image img = ImageSharp.Image.Load(png))
             using (MemoryStream ms = new MemoryStream())
             {
-                ImgSlx.Formats.Jpeg.JpegEncoder enc = new ImgSlx.Formats.Jpeg.JpegEncoder();
+                ImageSharp.Formats.Jpeg.JpegEncoder enc = new ImageSharp.Formats.Jpeg.JpegEncoder();
                 enc.Quality = Math.Max(10, Math.Min(100, quality));
-                ImgSlx.ImageExtensions.SaveAsJpeg(img, ms, enc);
+                ImageSharp.ImageExtensions.SaveAsJpeg(img, ms, enc);
                 return ms.ToArray();
             }
         }
@@ -85,10 +85,10 @@ namespace TelvaRia.Core
         {
             try
             {
-                using (ImgSlx.Image img = ImgSlx.Image.Load(bytes))
+                using (ImageSharp.Image img = ImageSharp.Image.Load(bytes))
                 using (MemoryStream ms = new MemoryStream())
                 {
-                    ImgSlx.ImageExtensions.SaveAsPng(img, ms);
+                    ImageSharp.ImageExtensions.SaveAsPng(img, ms);
                     return ms.ToArray();
                 }
             }
@@ -112,13 +112,13 @@ namespace TelvaRia.Core
             int newW = maxWidth;
             int newH = Math.Max(1, (int)Math.Round(source.Height * (double)maxWidth / source.Width));
             // The bitmap is resampled with Lanczos3 through ImageSharp rather than GDI+.
-            using (ImgSlx.Image img = ImgSlx.Image.Load(BitmapToPng(source)))
+            using (ImageSharp.Image img = ImageSharp.Image.Load(BitmapToPng(source)))
             {
-                ImgSlx.Processing.ProcessingExtensions.Mutate(img, x => ImgSlx.Processing.ResizeExtensions.Resize(x, newW, newH,
-                    ImgSlx.Processing.KnownResamplers.Lanczos3));
+                ImageSharp.Processing.ProcessingExtensions.Mutate(img, x => ImageSharp.Processing.ResizeExtensions.Resize(x, newW, newH,
+                    ImageSharp.Processing.KnownResamplers.Lanczos3));
                 using (MemoryStream ms = new MemoryStream())
                 {
-                    ImgSlx.ImageExtensions.SaveAsPng(img, ms);
+                    ImageSharp.ImageExtensions.SaveAsPng(img, ms);
                     return BytesToBitmap(ms.ToArray());
                 }
             }
