@@ -48,10 +48,6 @@ namespace TelvaRia.Pdf
             if (maxWidth > 0)
                 maxWidth = Math.Max(400, Math.Min(6000, maxWidth));
 
-            double finalDpi = dpi;
-            int finalQuality = quality;
-            int finalMaxWidth = maxWidth;
-
             r.Context.Say("压缩档位：" + level + "，渲染清晰度 " + dpi + " DPI，JPEG 质量 " + quality +
                 (maxWidth > 0 ? "，最大宽度 " + maxWidth + " px" : ""));
             r.Context.Say("提示：压缩结果为图片型 PDF（文字不可选中），适合传阅/发送；需要可复制文字请保留原文件。");
@@ -62,7 +58,7 @@ namespace TelvaRia.Pdf
                 long before = new FileInfo(file).Length;
 
                 PdfRasterWriter.Write(file, output, RequestHelper.OpenPassword(r),
-                    finalDpi, finalQuality, finalMaxWidth, null, r.Context);
+                    dpi, quality, maxWidth, null, r.Context);
 
                 long after = new FileInfo(output).Length;
                 // Percent saved: 10 MB to 4 MB gives 60.0%. A larger output gives a negative

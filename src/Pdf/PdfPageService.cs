@@ -339,11 +339,10 @@ namespace TelvaRia.Pdf
             // blank.
             if (right < 0) return null;
 
-            int pad = (int)paddingPx;
-            left = Math.Max(0, left - pad);
-            top = Math.Max(0, top - pad);
-            right = Math.Min(width - 1, right + pad);
-            bottom = Math.Min(height - 1, bottom + pad);
+            left = Math.Max(0, left - paddingPx);
+            top = Math.Max(0, top - paddingPx);
+            right = Math.Min(width - 1, right + paddingPx);
+            bottom = Math.Min(height - 1, bottom + paddingPx);
             // If the padded box comes within 2 pixels of every edge, there is nothing worth
             // trimming.
             if (left < 2 && top < 2 && right > width - 3 && bottom > height - 3) return null;

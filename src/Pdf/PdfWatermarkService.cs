@@ -25,7 +25,7 @@ namespace TelvaRia.Pdf
             if (string.IsNullOrWhiteSpace(text)) { throw new ArgumentException("请填写水印文字。"); }
             // Font size is clamped to 8–200 pt and opacity to 0.03–1.0, so the mark can never be
             // fully transparent.
-            float fs = Math.Max(8, Math.Min(200, r.GetInt("FontSize", 48)));
+            float fontSize = Math.Max(8, Math.Min(200, r.GetInt("FontSize", 48)));
             float opacity = (float)Math.Max(0.03, Math.Min(1.0, r.GetDouble("Opacity", 0.25)));
             // The angle is passed through unclamped; any value in degrees is accepted.
             float angle = r.GetInt("Angle", 45);
@@ -38,9 +38,9 @@ namespace TelvaRia.Pdf
             {
                 string output = RequestHelper.NewOutput(r, file, "_文字水印.pdf");
                 using (PdfReader reader = PdfIO.Open(file, RequestHelper.OpenPassword(r)))
-                using (FileStream fos = new FileStream(output, FileMode.Create, FileAccess.Write))
+                using (FileStream fs = new FileStream(output, FileMode.Create, FileAccess.Write))
                 {
-                    PdfStamper stamper = new PdfStamper(reader, fos);
+                    PdfStamper stamper = new PdfStamper(reader, fs);
                     int[] pages = PdfIO.ParsePageRange(range, reader.NumberOfPages);
                     int done = 0;
                     foreach (int p in pages)
@@ -65,14 +65,14 @@ namespace TelvaRia.Pdf
                         cb.BeginText();
                         // The font must be set between BeginText and EndText, before any
                         // ShowTextAligned.
-                        cb.SetFontAndSize(PdfFonts.ChineseBaseFont(), fs);
+                        cb.SetFontAndSize(PdfFonts.ChineseBaseFont(), fontSize);
                         if (pos == "平铺")
                         {
                             // Tile spacing grows with font size and text length, with a floor of
                             // 120 × 90 pt. Example: 48 pt and 6 characters gives stepX = 48·6·0.9
                             // = 259.2 and stepY = 48·2.2 = 105.6.
-                            float stepX = Math.Max(120, fs * text.Length * 0.9f);
-                            float stepY = Math.Max(90, fs * 2.2f);
+                            float stepX = Math.Max(120, fontSize * text.Length * 0.9f);
+                            float stepY = Math.Max(90, fontSize * 2.2f);
                             // The first row and column sit half a step in from the bottom-left
                             // corner, and each loop stops once the centre passes Top or Right.
                             for (float y = rect.Bottom + stepY / 2; y < rect.Top; y += stepY)
@@ -94,7 +94,7 @@ namespace TelvaRia.Pdf
                         cb.EndText();
                         cb.RestoreState();
                     }
-                    // Close writes the stamped document into fos, so it must run before the using
+                    // Close writes the stamped document into fs, so it must run before the using
                     // blocks dispose the streams.
                     stamper.Close();
                 }
@@ -125,9 +125,9 @@ namespace TelvaRia.Pdf
             {
                 string output = RequestHelper.NewOutput(r, file, "_图片水印.pdf");
                 using (PdfReader reader = PdfIO.Open(file, RequestHelper.OpenPassword(r)))
-                using (FileStream fos = new FileStream(output, FileMode.Create, FileAccess.Write))
+                using (FileStream fs = new FileStream(output, FileMode.Create, FileAccess.Write))
                 {
-                    PdfStamper stamper = new PdfStamper(reader, fos);
+                    PdfStamper stamper = new PdfStamper(reader, fs);
                     int[] pages = PdfIO.ParsePageRange(range, reader.NumberOfPages);
                     int done = 0;
                     foreach (int p in pages)
@@ -183,8 +183,7 @@ namespace TelvaRia.Pdf
             r.Context.Say("简易去水印：浅于 " + threshold + " 的灰白像素会被清成白色，深色正文保留。");
             r.Context.Say("局限：深色水印、与正文重叠或嵌入背景图的水印无法完美去除；结果为图片型 PDF。");
 
-            int finalThreshold = threshold;
-            Func<Bitmap, Bitmap> whiten = delegate(Bitmap source) { return WhitenLightPixels(source, finalThreshold); };
+            Func<Bitmap, Bitmap> whiten = delegate(Bitmap source) { return WhitenLightPixels(source, threshold); };
             RequestHelper.ForEachFile(r, (file, idx) =>
             {
                 string output = RequestHelper.NewOutput(r, file, "_去水印.pdf");

@@ -251,8 +251,8 @@ namespace TelvaRia.Views
                     MessageBoxButton.YesNo, MessageBoxImage.Information) == MessageBoxResult.Yes)
                 {
                     // Passes the last generated file, or null when nothing was produced.
-                    string firstOutput = result.OutputFiles.Count > 0 ? result.OutputFiles[result.OutputFiles.Count - 1] : null;
-                    FileHelper.OpenFolder(request.OutputDirectory, firstOutput);
+                    string lastOutput = result.OutputFiles.Count > 0 ? result.OutputFiles[result.OutputFiles.Count - 1] : null;
+                    FileHelper.OpenFolder(request.OutputDirectory, lastOutput);
                 }
             }
             else
