@@ -18,7 +18,7 @@ namespace TelvaRia.Converters
     {
         private static readonly string[] AllOfficeExt = { ".doc", ".docx", ".xls", ".xlsx", ".ppt", ".pptx" };
 
-        public static System.Collections.Generic.List<string> Convert(ToolRequest r)
+        public static List<string> Convert(ToolRequest r)
         {
             RequestHelper.Validate(r, 1, AllOfficeExt);
             // Margin in points, clamped to 10..100 and defaulting to 36. It is used on all four
@@ -215,10 +215,10 @@ namespace TelvaRia.Converters
                 }
                 else if (child.Name == W + "tbl")
                 {
-                    var rows = new System.Collections.Generic.List<System.Collections.Generic.List<string>>();
+                    var rows = new List<List<string>>();
                     foreach (var row in child.Elements(W + "tr"))
                     {
-                        var cells = new System.Collections.Generic.List<string>();
+                        var cells = new List<string>();
                         foreach (var cell in row.Elements(W + "tc"))
                         {
                             // 单元格自己有一个段落列表（w:p），单个单元格里可能不止一段
@@ -290,10 +290,10 @@ namespace TelvaRia.Converters
                 using (var stream = sheet.Open())
                     root = XDocument.Load(stream).Root;
                 if (root == null) continue;
-                var rows = new System.Collections.Generic.List<System.Collections.Generic.List<string>>();
+                var rows = new List<List<string>>();
                 foreach (var row in root.Descendants(S + "row"))
                 {
-                    var cells = new System.Collections.Generic.Dictionary<int, string>();
+                    var cells = new Dictionary<int, string>();
                     int maxCol = 0;
                     foreach (var cell in row.Elements(S + "c"))
                     {
@@ -328,7 +328,7 @@ namespace TelvaRia.Converters
                         cells[col] = value;
                         if (col > maxCol) maxCol = col;
                     }
-                    var values = new System.Collections.Generic.List<string>();
+                    var values = new List<string>();
                     // Sparse cells are placed by column, and the gaps are filled with "". For
                     // example, cells A and C give ["x", "", "y"]. Rows that are entirely blank are
                     // dropped.
@@ -341,9 +341,9 @@ namespace TelvaRia.Converters
             return doc;
         }
 
-        private static System.Collections.Generic.List<string> ReadSharedStrings(System.IO.Compression.ZipArchive zip)
+        private static List<string> ReadSharedStrings(System.IO.Compression.ZipArchive zip)
         {
-            var list = new System.Collections.Generic.List<string>();
+            var list = new List<string>();
             var entry = zip.GetEntry("xl/sharedStrings.xml");
             if (entry == null) return list;
             using (var stream = entry.Open())
@@ -412,9 +412,9 @@ namespace TelvaRia.Converters
             return doc;
         }
 
-        private static System.Collections.Generic.Dictionary<string, string> ReadRelationships(System.IO.Compression.ZipArchive zip, string relsPath, string baseDir)
+        private static Dictionary<string, string> ReadRelationships(System.IO.Compression.ZipArchive zip, string relsPath, string baseDir)
         {
-            var dict = new System.Collections.Generic.Dictionary<string, string>();
+            var dict = new Dictionary<string, string>();
             var entry = zip.GetEntry(relsPath);
             // A missing rels file gives an empty map, and then every image on that part is
             // skipped. A repeated Id keeps its last target.
@@ -439,7 +439,7 @@ namespace TelvaRia.Converters
             // A leading "/" marks a path from the package root. For example, "/xl/media/a.png"
             // becomes "xl/media/a.png".
             if (target.StartsWith("/")) return target.TrimStart('/');
-            var parts = new System.Collections.Generic.List<string>(baseDir.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries));
+            var parts = new List<string>(baseDir.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries));
             foreach (var seg in target.Replace('\\', '/').Split('/'))
             {
                 if (seg == "." || string.IsNullOrEmpty(seg)) continue;
@@ -451,7 +451,7 @@ namespace TelvaRia.Converters
             return string.Join("/", parts);
         }
 
-        private static byte[] ReadRelatedImage(System.IO.Compression.ZipArchive zip, System.Collections.Generic.Dictionary<string, string> rels, string relId)
+        private static byte[] ReadRelatedImage(System.IO.Compression.ZipArchive zip, Dictionary<string, string> rels, string relId)
         {
             string target;
             // Returns null for an unknown relationship id or a missing zip entry; callers then add
@@ -463,7 +463,7 @@ namespace TelvaRia.Converters
             using (var ms = new MemoryStream())
             {
                 stream.CopyTo(ms);
-                return TelvaRia.Core.ImageService.NormalizeBytes(ms.ToArray());
+                return ImageService.NormalizeBytes(ms.ToArray());
             }
         }
 
@@ -472,7 +472,7 @@ namespace TelvaRia.Converters
             int n;
             // All digits in the file name are joined, so "slide12.xml" gives 12. A name with no
             // digits, or too many to fit in an int, gives 0.
-            var digits = new string(System.IO.Path.GetFileNameWithoutExtension(text).Where(char.IsDigit).ToArray());
+            var digits = new string(Path.GetFileNameWithoutExtension(text).Where(char.IsDigit).ToArray());
             return int.TryParse(digits, out n) ? n : 0;
         }
     }

@@ -10,22 +10,22 @@ namespace TelvaRia.Pdf
     // 创建 PDF 的统一入口：页面尺寸映射 + 常见参数。
     public static class PdfFactory
     {
-        public static void WriteDocument(string outputPath, iTextSharp.text.Rectangle pageSize, float margin,
-            Action<iTextSharp.text.Document, iTextSharp.text.pdf.PdfWriter> build)
+        public static void WriteDocument(string outputPath, Rectangle pageSize, float margin,
+            Action<Document, PdfWriter> build)
         {
             using (var fs = new FileStream(outputPath, FileMode.Create, FileAccess.Write))
             {
-                var document = new iTextSharp.text.Document(pageSize, margin, margin, margin, margin);
+                var document = new Document(pageSize, margin, margin, margin, margin);
                 // The writer must be attached before Open. Close runs inside the using block so
                 // the finished PDF is written before the stream is closed.
-                var writer = iTextSharp.text.pdf.PdfWriter.GetInstance(document, fs);
+                var writer = PdfWriter.GetInstance(document, fs);
                 document.Open();
                 build(document, writer);
                 document.Close();
             }
         }
 
-        public static void AddWrappedText(iTextSharp.text.Document doc, string text, iTextSharp.text.Font font, float leading, int charsPerLine)
+        public static void AddWrappedText(Document doc, string text, Font font, float leading, int charsPerLine)
         {
             // CRLF and lone CR both become LF, so every source line starts a new paragraph.
             var sourceLines = (text ?? string.Empty).Replace("\r\n", "\n").Replace('\r', '\n').Split('\n');
@@ -68,7 +68,7 @@ namespace TelvaRia.Pdf
             }
         }
 
-        public static iTextSharp.text.Rectangle PageSize(string name)
+        public static Rectangle PageSize(string name)
         {
             switch (name)
             {

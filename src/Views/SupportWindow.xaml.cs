@@ -78,7 +78,7 @@ namespace TelvaRia.Views
 
         private void QrTag_Click(object sender, RoutedEventArgs e) { OpenQr(IndexOf(sender), QrDefs); }
 
-        private void Pay_Click(object sender, System.Windows.Input.MouseButtonEventArgs e) { OpenQr(IndexOf(sender), PayDefs); }
+        private void Pay_Click(object sender, MouseButtonEventArgs e) { OpenQr(IndexOf(sender), PayDefs); }
 
         /// <summary>
         /// Index 1 is the Douyin row, the only entry with copy text. This button opens its QR
